@@ -14,6 +14,17 @@ namespace PlayerBuildProgramLibrary
     {
         public override NPath Root { get; }
 
+        /// <summary>
+        /// How many characters of the source file name and of its hash an output name keeps.
+        /// </summary>
+        public int NumberOfCharactersToUseForFilename { get; set; } = 10;
+        public int NumberOfCharactersToUseForHash { get; set; } = 4;
+
+        public ShortPathArtifactLocationPolicy(NPath root)
+        {
+            Root = root;
+        }
+
         public ShortPathArtifactLocationPolicy(NPath artifactsPath, NativeProgram program, NativeProgramConfiguration configuration, bool hashProgramAndConfig = true)
         {
             if (hashProgramAndConfig)
@@ -30,14 +41,17 @@ namespace PlayerBuildProgramLibrary
                 Root = $"{artifactsPath}/{program.Name}/{configuration.Identifier}";
         }
 
-        private static string ShortenedNameWithoutExtensionFor(NPath path)
+        private string ShortenedNameWithoutExtensionFor(NPath path)
         {
             // concession: we include a tiny bit of the original filename, even though we don't need to, for backwards compatibility
             var hash = new KnuthHash();
             hash.Add(path);
-            // Keeps at most the last 10 characters of the file name; Math.Max avoids a negative
-            // Substring start for names shorter than 10, e.g. "foo" stays "foo".
-            return hash.GetStringValue(4) +"_"+ path.FileNameWithoutExtension.Substring(Math.Max(0, path.FileNameWithoutExtension.Length - 10));
+            // With no file name characters the name is the hash alone.
+            if (NumberOfCharactersToUseForFilename == 0)
+                return hash.GetStringValue(NumberOfCharactersToUseForHash);
+            // Keeps at most the last NumberOfCharactersToUseForFilename characters of the file
+            // name; Math.Max avoids a negative Substring start for shorter names, e.g. "foo" stays "foo".
+            return hash.GetStringValue(NumberOfCharactersToUseForHash) +"_"+ path.FileNameWithoutExtension.Substring(Math.Max(0, path.FileNameWithoutExtension.Length - NumberOfCharactersToUseForFilename));
         }
 
         /// <summary>
