@@ -47,13 +47,8 @@ namespace Bee.Tools
         public string GetStringValue(int length)
         {
             var chars = new char[length];
-            var value = m_Value;
             for (var i = 0; i < length; i++)
-            {
-                if (i % 12 == 0 && i > 0)
-                    value = (value + 1) * 3074457345618258799ul;
-                chars[i] = k_Alphabet[(int)(value >> (i % 12 * 5)) & 31];
-            }
+                chars[i] = k_Alphabet[(int)(m_Value >> (i * 5 % 60)) & 31];
             return new string(chars);
         }
     }

@@ -46,17 +46,8 @@ namespace PlayerBuildProgramLibrary.Tests
         {
             using var project = new TestProject();
             project.Config.ManagedAssemblies = new[] {project.Assembly("Mono.Cecil", "System.Windows.Forms")};
-            var console = new StringWriter();
-            Console.SetOut(console);
-            try
-            {
-                project.Build();
-            }
-            finally
-            {
-                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) {AutoFlush = true});
-            }
-            Assert.Contains("warning: Managed/System.Windows.Forms.dll assembly is referenced by user code, but is not supported on current platform.", console.ToString());
+            var printed = TestProject.ConsoleOutputOf(() => project.Build());
+            Assert.Contains("warning: Managed/System.Windows.Forms.dll assembly is referenced by user code, but is not supported on current platform.", printed);
         }
 
         [Fact]

@@ -162,17 +162,8 @@ namespace PlayerBuildProgramLibrary.Tests
         {
             using var project = new TestProject();
             UseIl2Cpp(project, "x86");
-            var console = new StringWriter();
-            Console.SetOut(console);
-            try
-            {
-                Assert.Throws<ToolchainNotFoundException>(() => project.Build());
-            }
-            finally
-            {
-                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) {AutoFlush = true});
-            }
-            Assert.StartsWith("error: Could not set up a toolchain for Architecture x86.", console.ToString());
+            var printed = TestProject.ConsoleOutputOf(() => Assert.Throws<ToolchainNotFoundException>(() => project.Build()));
+            Assert.StartsWith("error: Could not set up a toolchain for Architecture x86.", printed);
         }
 
         [Fact]
@@ -193,7 +184,7 @@ namespace PlayerBuildProgramLibrary.Tests
                 Assert.Equal(new NPath[] {"Ide/IL2CPP/build/deploy/il2cpp.dll", "Ide/IL2CPP/libil2cpp/il2cpp.h"}, program.CopyIl2CppContents("Ide", "build", "libil2cpp"));
             });
 
-            // the one-phase build is skipped, so only the IDE helpers' actions compile nothing
+            // the one-phase build is skipped: nothing is compiled or linked
             Assert.DoesNotContain(Backend.Current.Actions, a => a.Name == "Compile" || a.Name == "Link");
             Assert.Equal("content", File.ReadAllText("Ide/IL2CPP/libil2cpp/il2cpp.h"));
         }

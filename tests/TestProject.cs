@@ -115,6 +115,22 @@ namespace PlayerBuildProgramLibrary.Tests
             return JsonConvert.DeserializeObject<BuiltFilesOutput>(File.ReadAllText("Input/BuiltFilesOutput.json"));
         }
 
+        /// <summary>Runs the action and gives what it printed.</summary>
+        public static string ConsoleOutputOf(Action action)
+        {
+            var console = new StringWriter();
+            Console.SetOut(console);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) {AutoFlush = true});
+            }
+            return console.ToString();
+        }
+
         public void Dispose()
         {
             Directory.SetCurrentDirectory(m_OldDirectory);
