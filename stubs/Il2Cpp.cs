@@ -260,7 +260,8 @@ namespace Unity.IL2CPP.Bee.BuildLogic
             from field in options.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance)
             let value = field.GetValue(options)
             where value != null && !value.Equals(false) && !value.Equals(0) && !(value is CompilationSettings)
-            select value.Equals(true) ? OptionsFormatter.NameFor(options.GetType(), field.Name) : $"{OptionsFormatter.NameFor(options.GetType(), field.Name)}={value}";
+            let name = OptionsFormatter.NameFor(options.GetType(), field.Name)
+            select value.Equals(true) ? name : $"{name}={value}";
 
         /// <summary>Copies the metadata into Metadata beside the executable.</summary>
         public void DeployMetadataFor(Executable executable, ConversionResultNativeProgram conversionResult, CompilationRequestConfiguration configuration) =>

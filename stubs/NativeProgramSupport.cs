@@ -118,9 +118,9 @@ namespace Bee.NativeProgramSupport.Extensions
         public static BuiltNativeProgram SetupSpecificConfiguration(this NativeProgram program, NativeProgramConfiguration configuration, NativeProgramFormat format)
         {
             var policy = ArtifactLocationPolicy.Factory(program, configuration);
-            var objects = program.Sources.For(configuration).Distinct().Select(source =>
-                Backend.Current.Add("Compile", new[] {policy.ForObjectFile(source, "o")}, new[] {source},
-                    () => File.WriteAllText(policy.ForObjectFile(source, "o").ToString(), $"compiled {source} for {configuration.Identifier}\n"))).ToArray();
+            var objects = program.Sources.For(configuration).Distinct().Select(source => (source, objectFile: policy.ForObjectFile(source, "o")))
+                .Select(c => Backend.Current.Add("Compile", new[] {c.objectFile}, new[] {c.source},
+                    () => File.WriteAllText(c.objectFile.ToString(), $"compiled {c.source} for {configuration.Identifier}\n"))).ToArray();
             var libraries = program.Libraries.For(configuration).Select(l => l.Path).ToArray();
             NPath output = $"{policy.Root}/{program.Name}{format.Extension}";
             Backend.Current.Add("Link", new[] {output}, objects.Concat(libraries).ToArray(),
