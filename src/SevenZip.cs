@@ -36,12 +36,12 @@ namespace PlayerBuildProgramLibrary
             var arguments = new List<string> {"a", $"-t{format}", targetFile.MakeAbsolute().InQuotes(SlashMode.Native)};
             // Inputs are made relative to the working directory so the archive keeps paths
             // relative to it.
-            arguments.Add(inputFiles.Select(p => p.RelativeTo(workingDirectory).InQuotes(SlashMode.Native)));
+            arguments.AddRange(inputFiles.Select(p => p.RelativeTo(workingDirectory).InQuotes(SlashMode.Native)));
             Backend.Current.AddAction(
                 "7z",
                 new[] {targetFile},
                 inputFiles.Concat(new[] {sevenZ}).ToArray(),
-                $"cd {workingDirectory.MakeAbsolute().InQuotes(SlashMode.Native)} && {sevenZ.InQuotes(SlashMode.Native)}",
+                $"{FilesHelper.ChangeWorkingDirCommand} {workingDirectory.MakeAbsolute().InQuotes(SlashMode.Native)} && {sevenZ.InQuotes(SlashMode.Native)}",
                 arguments.ToArray(),
                 useResponseFileOnWindows: true);
             return targetFile;

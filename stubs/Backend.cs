@@ -100,7 +100,7 @@ namespace Bee.Core
 
     public static class FilesHelper
     {
-        public const string ChangeWorkingDirCommand = "cd";
+        public static readonly string ChangeWorkingDirCommand = HostPlatform.Pick("cd", "cd", "cd /d");
 
         public static bool SkipMetaFiles(NPath path) => !path.HasExtension("meta");
 
@@ -174,8 +174,6 @@ namespace Bee.Core
     public static class Extensions
     {
         public static string SeparateWith(this IEnumerable<string> values, string separator) => string.Join(separator, values);
-
-        public static void Add<T>(this List<T> list, IEnumerable<T> values) => list.AddRange(values);
 
         public static bool Empty<T>(this IEnumerable<T> values) => !values.Any();
     }
