@@ -36,9 +36,6 @@ namespace Bee.Core
         public static Backend Current { get; private set; }
 
         readonly List<GraphAction> m_Actions = new List<GraphAction>();
-        readonly List<NPath> m_FilesInfluencingGraph = new List<NPath>();
-        readonly List<string> m_ExtensionsScannedByHash = new List<string>();
-        Shell.ExecuteArgs m_CSharpActionRunner;
 
         internal Backend() => Current = this;
 
@@ -47,9 +44,10 @@ namespace Bee.Core
         public IEnumerable<NPath> AllOutputFiles => m_Actions.SelectMany(a => a.Targets);
         public bool EmitDataForBeeWhy { get; set; }
 
-        public void RegisterFileInfluencingGraph(NPath file) => m_FilesInfluencingGraph.Add(file);
-        public void ConfigureCSharpActions(Shell.ExecuteArgs runner) => m_CSharpActionRunner = runner;
-        public void AddExtensionToBeScannedByHashInsteadOfTimeStamp(params string[] extensions) => m_ExtensionsScannedByHash.AddRange(extensions);
+        // Hints for the host's up-to-date checks; this stand-in runs every action each time, so none is kept.
+        public void RegisterFileInfluencingGraph(NPath file) {}
+        public void ConfigureCSharpActions(Shell.ExecuteArgs runner) {}
+        public void AddExtensionToBeScannedByHashInsteadOfTimeStamp(params string[] extensions) {}
         public void AddAliasDependency(string alias, NPath[] files) => Aliases[alias] = Aliases.TryGetValue(alias, out var old) ? old.Concat(files).ToArray() : files;
 
         internal NPath Add(string name, NPath[] targets, NPath[] inputs, Action execute, object data = null)

@@ -36,8 +36,9 @@ namespace BeeBuildProgramCommon
         public bool TryGet<T>(out T data)
         {
             var path = PathFor(typeof(T));
-            data = File.Exists(path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) : default;
-            return File.Exists(path);
+            var exists = File.Exists(path);
+            data = exists ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) : default;
+            return exists;
         }
 
         public void Add(object data) => File.WriteAllText(PathFor(data.GetType()), JsonConvert.SerializeObject(data, Formatting.Indented));

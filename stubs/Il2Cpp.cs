@@ -219,10 +219,10 @@ namespace Unity.IL2CPP.Bee.BuildLogic
 
         static void Link(CSharpActionContext context, LinkRequest request)
         {
-            foreach (var assembly in request.IncludeUnityRootAssembly)
-                File.Copy(assembly, $"{request.Out}/{Path.GetFileName(assembly)}", true);
+            for (var i = 0; i < request.IncludeUnityRootAssembly.Length; i++)
+                File.Copy(request.IncludeUnityRootAssembly[i], context.Targets[i].ToString(), true);
             if (request.EditorDataFile != null)
-                File.WriteAllText($"{request.Out}/UnityLinkerToEditorData.json", JsonConvert.SerializeObject(new LinkerToEditorData
+                File.WriteAllText(context.Targets.Last().ToString(), JsonConvert.SerializeObject(new LinkerToEditorData
                     {report = new LinkerToEditorData.Report {modules = new LinkerToEditorData.Module[0]}}));
         }
 

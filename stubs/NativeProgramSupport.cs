@@ -121,10 +121,10 @@ namespace Bee.NativeProgramSupport.Extensions
             var objects = program.Sources.For(configuration).Distinct().Select(source => (source, objectFile: policy.ForObjectFile(source, "o")))
                 .Select(c => Backend.Current.Add("Compile", new[] {c.objectFile}, new[] {c.source},
                     () => File.WriteAllText(c.objectFile.ToString(), $"compiled {c.source} for {configuration.Identifier}\n"))).ToArray();
-            var libraries = program.Libraries.For(configuration).Select(l => l.Path).ToArray();
+            var linkInputs = objects.Concat(program.Libraries.For(configuration).Select(l => l.Path)).ToArray();
             NPath output = $"{policy.Root}/{program.Name}{format.Extension}";
-            Backend.Current.Add("Link", new[] {output}, objects.Concat(libraries).ToArray(),
-                () => File.WriteAllLines(output.ToString(), objects.Concat(libraries).Select(p => "linked " + p)));
+            Backend.Current.Add("Link", new[] {output}, linkInputs,
+                () => File.WriteAllLines(output.ToString(), linkInputs.Select(p => "linked " + p)));
             return new BuiltNativeProgram(output);
         }
     }

@@ -119,6 +119,7 @@ namespace PlayerBuildProgramLibrary.Tests
         public static string ConsoleOutputOf(Action action)
         {
             var console = new StringWriter();
+            var original = Console.Out;
             Console.SetOut(console);
             try
             {
@@ -126,7 +127,7 @@ namespace PlayerBuildProgramLibrary.Tests
             }
             finally
             {
-                Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) {AutoFlush = true});
+                Console.SetOut(original);
             }
             return console.ToString();
         }
