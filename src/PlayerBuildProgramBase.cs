@@ -29,9 +29,9 @@ namespace PlayerBuildProgramLibrary
         protected List<NPath> m_FeaturesCheckedList;
 
         protected NPath DestinationPath => PlayerBuildConfig.DestinationPath;
-        protected NPath PlayerMonoDataDir => (NPath)"Managed";
+        protected NPath PlayerMonoDataDir => "Managed";
         
-        protected virtual NPath PlayerIl2CppDataDir => (NPath)"il2cpp_data";
+        protected virtual NPath PlayerIl2CppDataDir => "il2cpp_data";
 
         /// <summary>
         /// Location where game assemblies and data package of the game lives in.
@@ -257,7 +257,7 @@ namespace PlayerBuildProgramLibrary
                 .SelectMany(file => SetupPlayerDataFile(file.RelativeTo(assetsSourceDir), file))
             );
 
-            NPath streamingAssetsSourceDir = (NPath)"Assets/StreamingAssets";
+            NPath streamingAssetsSourceDir = "Assets/StreamingAssets";
             // Keys are destination paths relative to the player data folder, for example
             // "StreamingAssets/sub/a.txt" for "Assets/StreamingAssets/sub/a.txt". Meta files are
             // left out.
@@ -433,7 +433,7 @@ namespace PlayerBuildProgramLibrary
             CompilationRequestConfiguration configuration = null;
             foreach (var architecture in Architectures)
             {
-                var toolChain = GetIl2CppToolChain(il2cpp.PlatformBuildLogic, architecture, (NPath)il2cpp.Il2CppData.CompilationRequest.ToolChainPath, (NPath)il2cpp.Il2CppData.CompilationRequest.SysrootPath);
+                var toolChain = GetIl2CppToolChain(il2cpp.PlatformBuildLogic, architecture, il2cpp.Il2CppData.CompilationRequest.ToolChainPath, il2cpp.Il2CppData.CompilationRequest.SysrootPath);
                 // After the loop, configuration holds the last architecture's settings and is the
                 // one used to deploy metadata.
                 configuration = new CompilationRequestConfiguration(il2cpp.Il2CppData.CompilationRequest.Settings, toolChain, il2cpp.Il2CppData.SettingsForConversionAndCompilation, true);
