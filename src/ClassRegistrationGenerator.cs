@@ -182,16 +182,11 @@ namespace PlayerBuildProgramLibrary
                 }
             }
 
-            // Both flags are always true, so both sections are always written: module registration
-            // first, then class registration.
-            var write_granular = true;
-            var write_classes_registration = true;
+            // Both sections are always written: module registration first, then class registration.
             using (TextWriter outputWriter = new StreamWriter(args.outputClassRegistration))
             {
-                if (write_granular)
-                    WriteFunctionRegisterStaticallyLinkedModulesGranular(outputWriter, native_modules, moduleAsset);
-                if (write_classes_registration)
-                    WriteStaticallyLinkedModuleClassRegistration(outputWriter, stripped_types, new HashSet<string>());
+                WriteFunctionRegisterStaticallyLinkedModulesGranular(outputWriter, native_modules, moduleAsset);
+                WriteStaticallyLinkedModuleClassRegistration(outputWriter, stripped_types, new HashSet<string>());
                 outputWriter.Close();
             }
         }

@@ -242,8 +242,7 @@ namespace PlayerBuildProgramLibrary
             string content = $"{PlayerBuildConfig.CompanyName}\n{PlayerBuildConfig.ProductName}";
             NPath appInfoPath = TextFile.Setup($"{m_Artifacts}/Data/app.info", content);
 
-            var copyAppInfoFiles = SetupPlayerDataFile("app.info", appInfoPath);
-            return copyAppInfoFiles;
+            return SetupPlayerDataFile("app.info", appInfoPath);
         }
         
         List<NPath> SetupDataFiles()
@@ -690,7 +689,7 @@ namespace PlayerBuildProgramLibrary
         
         private LinkRequest LinkRequestFor(LinkerConfig linkerConfig, NPath[] inputDirectories, NPath[] assemblies, NPath outputDirectory)
         {
-            var linkRequest = new LinkRequest()
+            return new LinkRequest()
             {
                 IncludeLinkXml = linkerConfig.LinkXmlFiles.Concat(GetPlatformLinkXmls()).ToList(),
                 IncludeUnityRootAssembly = assemblies.Select(path => path.MakeAbsolute().ToString()).ToArray(),
@@ -717,8 +716,6 @@ namespace PlayerBuildProgramLibrary
                 IncludeDirectory = inputDirectories.Select(p => p.MakeAbsolute().ToString()).ToArray(),
                 PrintCommandLine = true,
             };
-            
-            return linkRequest;
         }
 
         private string ParseArgumentsForOption<T>(string[] additionalArgs, string optionName)
