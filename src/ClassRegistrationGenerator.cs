@@ -23,19 +23,19 @@ namespace PlayerBuildProgramLibrary
             /// Only looks at direct dependencies and returns 0 for unrelated modules, so this is
             /// not a total order; a chain reached only through a third module is not ordered.
             /// </summary>
-            public int Compare(string stringA, string stringB)
+            public int Compare(string moduleA, string moduleB)
             {
-                IEnumerable<string> module_a_deps = m_ModuleAsset.GetModuleDependencies(stringA);
-                IEnumerable<string> module_b_deps = m_ModuleAsset.GetModuleDependencies(stringB);
+                IEnumerable<string> module_a_deps = m_ModuleAsset.GetModuleDependencies(moduleA);
+                IEnumerable<string> module_b_deps = m_ModuleAsset.GetModuleDependencies(moduleB);
 
                 // if a depends b, then a > b
-                if (module_a_deps.Contains(stringB))
+                if (module_a_deps.Contains(moduleB))
                 {
                     return 1;
                 }
 
                 // if b depends a, then b > a
-                if (module_b_deps.Contains(stringA))
+                if (module_b_deps.Contains(moduleA))
                 {
                     return -1;
                 }
